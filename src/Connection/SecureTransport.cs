@@ -138,7 +138,6 @@ namespace Selnenia.Device.Connection
             RandomNumberGenerator.Fill(new Span<byte>(frame, 4, NonceSize));
             lock (send_lock_)
             {
-                if (lost_) throw new DeviceException(DeviceException.Disconnected);
                 encryptor_.Encrypt(new Span<byte>(frame, 4, NonceSize), plain.ToArray(),
                                    new Span<byte>(frame, 4 + NonceSize + TagSize, (int)plain.Length),
                                    new Span<byte>(frame, 4 + NonceSize, TagSize));
