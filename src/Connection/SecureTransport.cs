@@ -126,20 +126,19 @@ namespace Selnenia.Device.Connection
         internal void send(SecureTransaction transaction, MessageBuilder message)
         {
             byte[] body = message.to_bytes();
-            MemoryStream plain = new MemoryStream();
-            BinaryWriter writer = new BinaryWriter(plain);
-            writer.Write(transaction.id);
-            writer.Write((byte)(transaction.opened_here ? 1 : 0));
-            writer.Write(message.type);
-            writer.Write(body);
+            byte[] plain = new byte[HeaderSize + body.Length];
+            BitConverter.TryWriteBytes(new Span<byte>(plain, 0, 4), transaction.id);
+            plain[4] = (byte)(transaction.opened_here ? 1 : 0);
+            BitConverter.TryWriteBytes(new Span<byte>(plain, 5, 4), message.type);
+            body.CopyTo(plain, HeaderSize);
 
             byte[] frame = new byte[4 + NonceSize + TagSize + plain.Length];
             BitConverter.TryWriteBytes(new Span<byte>(frame, 0, 4), (UInt32)(frame.Length - 4));
             RandomNumberGenerator.Fill(new Span<byte>(frame, 4, NonceSize));
             lock (send_lock_)
             {
-                encryptor_.Encrypt(new Span<byte>(frame, 4, NonceSize), plain.ToArray(),
-                                   new Span<byte>(frame, 4 + NonceSize + TagSize, (int)plain.Length),
+                encryptor_.Encrypt(new Span<byte>(frame, 4, NonceSize), plain,
+                                   new Span<byte>(frame, 4 + NonceSize + TagSize, plain.Length),
                                    new Span<byte>(frame, 4 + NonceSize, TagSize));
                 try
                 {
