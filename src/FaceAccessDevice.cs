@@ -349,11 +349,6 @@ namespace Selnenia.Device.FaceAccess
         private void write_user_info(BinaryWriter writer, UserInfo o)
         {
             bool with_timezone = check_version_with_timezone();
-            // Before serialising, this assigns all five timezones to 1 and access_notice to false
-            // on the caller's UserInfo. Those are the values sent, and the caller's object is
-            // changed as a side effect.
-            o.timezone1 = 1; o.timezone2 = 1; o.timezone3 = 1; o.timezone4 = 1; o.timezone5 = 1;
-            o.access_notice = false;
 
             SerializeUtil.sm_write_utf16(writer, o.name);
             if (o.valid_from != null)

@@ -94,6 +94,9 @@ namespace Selnenia.Device.FaceAccess.Tests
             using (Connected c = new Connected())
             {
                 UserInfo first = new_user(100000000000001, "Ji-woo Park");
+                first.timezone2 = 9;
+                first.timezone5 = 3;
+                first.access_notice = true;
                 first.version = c.device.add_user(first);
                 long second = c.device.add_user(new_user(2, "Min Lee"));
                 Assert.Equal(new[] { "2 " + second, first.id + " " + first.version },
@@ -107,6 +110,8 @@ namespace Selnenia.Device.FaceAccess.Tests
                 Assert.Equal("2468", read.pin);
                 Assert.Equal(first.valid_from, read.valid_from);
                 Assert.Null(read.valid_until);
+                Assert.Equal(new byte[] { 1, 9, 1, 1, 3 }, new[] { read.timezone1, read.timezone2, read.timezone3, read.timezone4, read.timezone5 });
+                Assert.True(read.access_notice);
 
                 read.name = "Ji-woo Kim";
                 read.pin = null;
@@ -115,6 +120,8 @@ namespace Selnenia.Device.FaceAccess.Tests
                 Assert.Equal(read.version, modified.version);
                 Assert.Equal("Ji-woo Kim", modified.name);
                 Assert.Null(modified.pin);
+                Assert.Equal(new byte[] { 1, 9, 1, 1, 3 }, new[] { modified.timezone1, modified.timezone2, modified.timezone3, modified.timezone4, modified.timezone5 });
+                Assert.True(modified.access_notice);
 
                 c.device.delete_user(modified);
                 Assert.Null(c.device.get_user(first.id));
