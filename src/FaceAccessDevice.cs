@@ -1697,55 +1697,60 @@ namespace Selnenia.Device.FaceAccess
                 return;
             }
 
-            switch (message.type)
+            try
             {
-            // Type 0 is answered by on_check_connection with an empty reply of type 2.
-            case 0:
-                on_check_connection(transaction);
-                break;
-            case FaceCaptureNotify:
-                on_face_capture_notify(transaction, message);
-                break;
-            case CardCaptureNotify:
-                on_card_capture_notify(transaction, message);
-                break;
-            case PinCaptureNotify:
-                on_pin_capture_notify(transaction, message);
-                break;
-            case VerificationLogNotify:
-                on_verification_log_notify(transaction, message);
-                break;
-            case SystemLogNotify:
-                on_system_log_notify(transaction, message);
-                break;
-            case PinInputCancelledNotify:
-                on_pin_cancel_notify(transaction, message);
-                break;
-            case EventNotify:
-                on_event_notify(transaction, message);
-                break;
-            // Unknown message types receive a type-2 reply carrying
-            // DeviceException.InvalidCommand. The transaction is disposed even if sending fails.
-            default:
+                switch (message.type)
                 {
-                    try
-                    {
-                        MessageBuilder response = new MessageBuilder();
-                        response.type = 2;
-                        response.writer.Write(DeviceException.InvalidCommand);
-                        transaction.send(response);
-                    }
-                    finally
-                    {
-                        transaction.Dispose();
-                    }
+                // Type 0 is answered by on_check_connection with an empty reply of type 2.
+                case 0:
+                    on_check_connection(transaction);
                     break;
+                case FaceCaptureNotify:
+                    on_face_capture_notify(transaction, message);
+                    break;
+                case CardCaptureNotify:
+                    on_card_capture_notify(transaction, message);
+                    break;
+                case PinCaptureNotify:
+                    on_pin_capture_notify(transaction, message);
+                    break;
+                case VerificationLogNotify:
+                    on_verification_log_notify(transaction, message);
+                    break;
+                case SystemLogNotify:
+                    on_system_log_notify(transaction, message);
+                    break;
+                case PinInputCancelledNotify:
+                    on_pin_cancel_notify(transaction, message);
+                    break;
+                case EventNotify:
+                    on_event_notify(transaction, message);
+                    break;
+                // Unknown message types receive a type-2 reply carrying
+                // DeviceException.InvalidCommand. The transaction is disposed even if sending fails.
+                default:
+                    {
+                        try
+                        {
+                            MessageBuilder response = new MessageBuilder();
+                            response.type = 2;
+                            response.writer.Write(DeviceException.InvalidCommand);
+                            transaction.send(response);
+                        }
+                        finally
+                        {
+                            transaction.Dispose();
+                        }
+                        break;
+                    }
                 }
             }
-
-            // Re-arming happens after the handler returns. A handler that throws skips this line,
-            // and no further remote transactions are accepted.
-            transport_.begin_accept_transaction(on_remote_transaction);
+            finally
+            {
+                // Re-arming happens after the handler returns, and also when it throws, so
+                // further remote transactions are still accepted.
+                transport_.begin_accept_transaction(on_remote_transaction);
+            }
         }
 
         private void on_check_connection(SecureTransaction transaction)

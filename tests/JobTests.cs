@@ -386,6 +386,16 @@ namespace Selnenia.Device.FaceAccess.Tests
                 c.terminal.approach();
                 Assert.True(Connected.take(approached));
 
+                // A handler that throws, or a body too short to read, leaves the next one accepted.
+                c.device.on_pin_cancel += () => throw new InvalidOperationException();
+                c.terminal.cancel_pin();
+                MessageBuilder short_log = new MessageBuilder();
+                short_log.type = 0x38023;
+                using (SecureTransaction transaction = c.terminal.transport.begin_transaction())
+                    transaction.send(short_log);
+                c.terminal.approach();
+                Assert.True(Connected.take(approached));
+
                 DeviceUtil util = new DeviceUtil();
                 util.ping(c.terminal.transport);
                 MessageBuilder unknown = new MessageBuilder();

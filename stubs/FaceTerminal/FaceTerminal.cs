@@ -182,30 +182,36 @@ namespace Selnenia.Device.FaceAccess.Stubs
         {
             if (transaction == null)
                 return;
-            MessageBuilder reply = new MessageBuilder();
-            reply.type = message.type | RespFlag;
             try
             {
-                lock (lock_)
+                MessageBuilder reply = new MessageBuilder();
+                reply.type = message.type | RespFlag;
+                try
                 {
-                    answer((Request)message.type, message.reader, reply);
+                    lock (lock_)
+                    {
+                        answer((Request)message.type, message.reader, reply);
+                    }
                 }
-            }
-            catch (DeviceException e)
-            {
-                reply = new MessageBuilder();
-                reply.type = ErrorResponse;
-                reply.writer.Write(e.code);
-            }
-            try
-            {
-                transaction.send(reply);
+                catch (DeviceException e)
+                {
+                    reply = new MessageBuilder();
+                    reply.type = ErrorResponse;
+                    reply.writer.Write(e.code);
+                }
+                try
+                {
+                    transaction.send(reply);
+                }
+                finally
+                {
+                    transaction.Dispose();
+                }
             }
             finally
             {
-                transaction.Dispose();
+                transport.begin_accept_transaction(on_request);
             }
-            transport.begin_accept_transaction(on_request);
         }
         private void answer(Request request, BinaryReader reader, MessageBuilder reply)
         {
