@@ -339,7 +339,7 @@ namespace Selnenia.Device.FaceAccess
             // 1 means true and anything else means false.
             if (with_timezone)
             {
-                res.access_notice = reader.ReadByte() == 1 ? true : false;
+                res.access_notice = reader.ReadByte() == 1;
             }
         }
         /// <summary>
@@ -791,7 +791,7 @@ namespace Selnenia.Device.FaceAccess
                 if (reader.ReadByte() != 0)
                 {
                     if (fw_type_ == FirmwareType.UserId_8Digit)
-                        o.user = (Int64)reader.ReadInt32();
+                        o.user = reader.ReadInt32();
                     else
                         o.user = reader.ReadInt64();
                 }
